@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -22,7 +23,11 @@ public sealed class SetupTests : IDisposable {
         Directory.Delete(profile, true);
     }
 
+    private string Script => Path.Combine(profile, "Scripts", "Hooks", "CockpitCursor.lua");
+    private string Library => Path.Combine(profile, "Scripts", "CockpitCursor", "CockpitCursor.dll");
     private TextBox ProfileBox => window.Controls.OfType<TextBox>().Single();
+    // The status line is the last label the window adds.
+    private string Status => window.Controls.OfType<Label>().Last().Text;
 
     private void Click(Control parent, string text) {
         parent.Controls.OfType<Button>().Single(button => button.Text == text).PerformClick();
@@ -38,6 +43,18 @@ public sealed class SetupTests : IDisposable {
             act(dialog);
         };
         timer.Start();
+    }
+
+    private static byte[] Embedded(string name) {
+        using (Stream stream = typeof(Setup).Assembly.GetManifestResourceStream(name))
+        using (MemoryStream copy = new MemoryStream()) {
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        }
+    }
+
+    private string[] TemporaryFiles() {
+        return Directory.GetFiles(profile, "*.tmp", SearchOption.AllDirectories);
     }
 
     [Fact]
@@ -64,6 +81,89 @@ public sealed class SetupTests : IDisposable {
         });
         Click(window, "Browse");
         Assert.Equal(profile, ProfileBox.Text);
+    }
+
+    [Fact]
+    public void InstallWritesBothFilesAndUpdateReplacesThem() {
+        ProfileBox.Text = profile;
+        Click(window, "Install / Update");
+        Assert.StartsWith("Installed.", Status);
+        File.WriteAllText(Script, "old");
+        File.WriteAllText(Library, "old");
+        Click(window, "Install / Update");
+        Assert.StartsWith("Installed.", Status);
+        Assert.Equal(Embedded("CockpitCursor.lua"), File.ReadAllBytes(Script));
+        Assert.Equal(Embedded("CockpitCursor.dll"), File.ReadAllBytes(Library));
+        Assert.Empty(TemporaryFiles());
+    }
+
+    [Fact]
+    public void InstallRejectsAFolderWithoutOptionsAndWritesNothing() {
+        File.Delete(Path.Combine(profile, "Config", "options.lua"));
+        InvalidOperationException error =
+           Assert.Throws<InvalidOperationException>(() => Setup.Install(profile));
+        Assert.Equal(
+           "Select a DCS Saved Games profile containing Config/options.lua.",
+           error.Message);
+        Assert.False(Directory.Exists(Path.Combine(profile, "Scripts")));
+    }
+
+    [Fact]
+    public void AFailedWriteLandsInTheStatusLineAndLeavesNoTemporaryFile() {
+        Directory.CreateDirectory(Script);
+        ProfileBox.Text = profile;
+        Click(window, "Install / Update");
+        Assert.DoesNotMatch("^Installed", Status);
+        Assert.NotEmpty(Status);
+        Assert.Empty(TemporaryFiles());
+    }
+
+    [Fact]
+    public void UninstallRemovesBothFilesOnlyWhenConfirmed() {
+        Setup.Install(profile);
+        ProfileBox.Text = profile;
+        OnDialog(dialog => Click(dialog, "No"));
+        Click(window, "Uninstall");
+        Assert.True(File.Exists(Script) && File.Exists(Library));
+        OnDialog(dialog => Click(dialog, "Yes"));
+        Click(window, "Uninstall");
+        Assert.False(File.Exists(Script) || File.Exists(Library));
+        Assert.StartsWith("Removed from this profile.", Status);
+    }
+
+    [Fact]
+    public void RemoveCleansAProfileHoldingOnlyOneFile() {
+        Setup.Install(profile);
+        File.Delete(Library);
+        Setup.Remove(profile);
+        Assert.False(File.Exists(Script));
+    }
+
+    [Fact]
+    public void TheWindowRejectsABlankProfileAndReportsAnAbsentMod() {
+        ProfileBox.Text = "  ";
+        Click(window, "Install / Update");
+        Assert.Equal("Select a DCS Saved Games profile.", Status);
+        ProfileBox.Text = profile;
+        Click(window, "Uninstall");
+        Assert.Equal("ATLAS VR Cockpit Cursor is already absent from this profile.", Status);
+    }
+
+    [Fact]
+    public void InstallIsRefusedWhileDcsRuns() {
+        string game = Path.Combine(profile, "DCS");
+        File.Copy("/bin/sleep", game);
+        using (Process running = Process.Start(game, "60")) {
+            try {
+                ProfileBox.Text = profile;
+                Click(window, "Install / Update");
+            } finally {
+                running.Kill();
+                running.WaitForExit();
+            }
+        }
+        Assert.Equal("Close DCS before installing or removing the mod.", Status);
+        Assert.False(Directory.Exists(Path.Combine(profile, "Scripts")));
     }
 
     [Fact]
